@@ -224,7 +224,7 @@ namespace PacketRepairer {
 
                     // フラグメントパケットは処理しない
                     if ((Packet[14 + Pt + 6] & 0x3F) != 0 || Packet[14 + Pt + 7] != 0)
-                        goto PacketReapirEnd;
+                        goto PacketRepairEnd;
 
 
                     // L3のチェックサムの再計算
@@ -275,7 +275,7 @@ namespace PacketRepairer {
                 ErrorMessageShow(ErrorType.IncorrectFile);
             }
 
-            PacketReapirEnd:
+            PacketRepairEnd:
             ;
         }
 
