@@ -113,7 +113,7 @@ namespace PacketRepairer {
             }
 
             // ファイルヘッダを読み込んで処理
-            if (readfile.Read(FileHead, 0, (int) 24) != 24) {
+            if (readfile.Read(FileHead, 0, 24) != 24) {
                 ErrorMessageShow(ErrorType.IncorrectFile);
                 goto ErrorEnd;
             }
@@ -132,7 +132,7 @@ namespace PacketRepairer {
 
 
             // パケットごとの読み込んで補修
-            while (readfile.Read(PacketHead, 0, (int) 16) == 16) {
+            while (readfile.Read(PacketHead, 0, 16) == 16) {
                 // パケットサイズの算出
                 UInt32 PacketSize = 0;
                 for (byte i = 11; 8 <= i; i--)
