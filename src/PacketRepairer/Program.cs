@@ -331,9 +331,9 @@ namespace PacketRepairer {
         static void ErrorMessageShow(ErrorType type) {
             switch (type) {
             case ErrorType.NoArgument:
-                MessageBox.Show(String.Format("対象ファイルの指定が必要です。\n\n" +
-                                              "Usage:\n    PacketRepairer [ TargetMAC ... ] Filename ...    \n\n" +
-                                              "ファイルをDrug&Dropしても実行できます。"),
+                MessageBox.Show("対象ファイルの指定が必要です。\n\n" +
+                                "Usage:\n    PacketRepairer [ TargetMAC ... ] Filename ...    \n\n" +
+                                "ファイルをDrug&Dropしても実行できます。",
                                 "PacketRepairer 1.0.00",
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Information);
@@ -346,20 +346,20 @@ namespace PacketRepairer {
                 break;
             case ErrorType.OutstreamCantOpen:
                 Console.WriteLine("出力ファイルがOpenできませんでした。");
-                MessageBox.Show(String.Format("出力ファイルがOpenできませんでした。"),
+                MessageBox.Show("出力ファイルがOpenできませんでした。",
                                 "PacketRepairer",
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
                 break;
             case ErrorType.OutStreamCantWrite:
                 Console.WriteLine("出力ファイルにデータが書き込めません。");
-                MessageBox.Show(String.Format("出力ファイルにデータが書き込めません。"),
+                MessageBox.Show("出力ファイルにデータが書き込めません。",
                                 "PacketRepairer",
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
                 break;
             default:
-                MessageBox.Show(String.Format("予期しないエラーが発生しました。"),
+                MessageBox.Show("予期しないエラーが発生しました。",
                                 "PacketRepairer",
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Error);
