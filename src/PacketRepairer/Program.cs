@@ -186,7 +186,7 @@ namespace PacketRepairer {
         static void PacketRepair(ref byte[] Packet, byte[][] MacList) {
             int Pt = 0;
             int EtherSize = Packet.Length;
-            Int32 IPhSize, IPSize;
+            Int32 IPhSize, PayloadOffset;
             Byte[] src = new Byte[0];
 
             // MACアドレスのチェック対象の絞り込みが指定されている場合のみ
@@ -228,44 +228,44 @@ namespace PacketRepairer {
 
 
                     // L3のチェックサムの再計算
-                    IPSize = 14 + Pt + IPhSize;
+                    PayloadOffset = 14 + Pt + IPhSize;
                     switch (Packet[23 + Pt]) {
                     case 0x01:  // ICMP
-                        Packet[IPSize + 2] = 0;
-                        Packet[IPSize + 3] = 0;
-                        Array.Resize(ref src, Packet.Length - IPSize);
-                        for (int i = 0; i < src.Length; i++) src[i] = Packet[IPSize + i];
-                        CheckSumCalculate(src, ref Packet[IPSize + 2], ref Packet[IPSize + 3]);
+                        Packet[PayloadOffset + 2] = 0;
+                        Packet[PayloadOffset + 3] = 0;
+                        Array.Resize(ref src, Packet.Length - PayloadOffset);
+                        for (int i = 0; i < src.Length; i++) src[i] = Packet[PayloadOffset + i];
+                        CheckSumCalculate(src, ref Packet[PayloadOffset + 2], ref Packet[PayloadOffset + 3]);
 
                         break;
                     case 0x06:  // TCP
-                        Packet[IPSize + 16] = 0;
-                        Packet[IPSize + 17] = 0;
-                        Array.Resize(ref src, Packet.Length - IPSize + 12);
+                        Packet[PayloadOffset + 16] = 0;
+                        Packet[PayloadOffset + 17] = 0;
+                        Array.Resize(ref src, Packet.Length - PayloadOffset + 12);
                         for (int i = 0; i < 8; i++) src[i] = Packet[14 + Pt + 12 + i];
                         src[8] = 0x00;
                         src[9] = 0x06;
                         IPhSize = (Packet[14 + Pt + 2] << 8) + Packet[14 + Pt + 3] - ((Packet[14 + Pt] & 0x0F) << 2);
                         src[10] = (byte) (IPhSize >> 8);
                         src[11] = (byte) (IPhSize & 0xFF);
-                        for (int i = 0; i + 12 < src.Length; i++) src[i + 12] = Packet[IPSize + i];
-                        CheckSumCalculate(src, ref Packet[IPSize + 16], ref Packet[IPSize + 17]);
+                        for (int i = 0; i + 12 < src.Length; i++) src[i + 12] = Packet[PayloadOffset + i];
+                        CheckSumCalculate(src, ref Packet[PayloadOffset + 16], ref Packet[PayloadOffset + 17]);
 
                         break;
                     case 0x11:  // UDP
-                        if (Packet[IPSize + 6] != 0x00 || Packet[IPSize + 7] != 0x00) {
+                        if (Packet[PayloadOffset + 6] != 0x00 || Packet[PayloadOffset + 7] != 0x00) {
                             // UDPパケットのチェックサムが指定されている場合
-                            Packet[IPSize + 6] = 0;
-                            Packet[IPSize + 7] = 0;
-                            Array.Resize(ref src, Packet.Length - IPSize + 12);
+                            Packet[PayloadOffset + 6] = 0;
+                            Packet[PayloadOffset + 7] = 0;
+                            Array.Resize(ref src, Packet.Length - PayloadOffset + 12);
                             for (int i = 0; i < 8; i++) src[i] = Packet[14 + Pt + 12 + i];
                             src[8] = 0x00;
                             src[9] = 0x11;
                             IPhSize = (Packet[14 + Pt + 2] << 8) + Packet[14 + Pt + 3] - ((Packet[14 + Pt] & 0x0F) << 2);
                             src[10] = (byte) (IPhSize >> 8);
                             src[11] = (byte) (IPhSize & 0xFF);
-                            for (int i = 0; i + 12 < src.Length; i++) src[i + 12] = Packet[IPSize + i];
-                            CheckSumCalculate(src, ref Packet[IPSize + 6], ref Packet[IPSize + 7]);
+                            for (int i = 0; i + 12 < src.Length; i++) src[i + 12] = Packet[PayloadOffset + i];
+                            CheckSumCalculate(src, ref Packet[PayloadOffset + 6], ref Packet[PayloadOffset + 7]);
                         }
 
                         break;
